@@ -105,6 +105,14 @@ public sealed class Host
         Chat.DisplayNewMessage(new ChatMessageDetails { Message = ScriptLocalization.Network.Someone_left_lobby, NetworkNumber = n });
     }
 
+    // This machine leaves the lobby, then enters it again.
+    public void Reenter()
+    {
+        Me.Initialized = false;
+        Frames(0.25f);
+        Me.Initialized = true;
+    }
+
     public ChatUnit Say(int n, string text)
     {
         Chat.NewChatMessage(text, EmoteMeanings.OnlyComma, n);

@@ -122,9 +122,7 @@ internal static class Program
 
         Step("This machine leaves, then joins a lobby that it does not host");
         host.Lobby.IsHost = false;
-        host.Me.Initialized = false;
-        host.Frames(0.25f);
-        host.Me.Initialized = true;
+        host.Reenter();
         host.Me.CallCmdSendJoinMessage();
         host.Frames(1f);
         Show();
