@@ -26,7 +26,7 @@ public sealed class Host
     public readonly ChatPlusPlugin Plugin;
 
     // This machine's player is number 1, in the treehouse lobby; the frames run past the lobby's settle.
-    public Host(bool isHost = true)
+    public Host()
     {
         // A second load in one process (the tests) first clears the last one's objects and patches.
         foreach (Transform t in Object.FindObjectsOfType<Transform>().Where(t => t.parent == null))
@@ -57,7 +57,7 @@ public sealed class Host
 
         Emotes = new GameObject("EmoteSystem", typeof(EmoteSystem)).GetComponent<EmoteSystem>();
         LobbyManager.instance = Lobby;
-        Lobby.IsHost = isHost;
+        Lobby.IsHost = true;
         Me = AddPlayer(1, "Me", new Color(0.9f, 0.2f, 0.2f, 1f));
         Me.IsLocalPlayer = true;
         new GameObject("NetworkManager", typeof(NetworkManager)).GetComponent<NetworkManager>().StartHost();

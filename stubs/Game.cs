@@ -50,7 +50,7 @@ public class ChatInputField : MonoBehaviour
 
 public class ChatDisplay : MonoBehaviour
 {
-    public const float LineHeight = 30f;
+    private const float LineHeight = 30f;
 
     public List<ChatUnit> currentMessages = new List<ChatUnit>();
     public bool ChatMode;

@@ -36,8 +36,6 @@ namespace UnityEngine.Networking
 
     public class NetworkMessage
     {
-        public short msgType;
-        public NetworkConnection conn;
         public NetworkReader reader;
 
         public T ReadMessage<T>() where T : MessageBase, new()
@@ -47,12 +45,12 @@ namespace UnityEngine.Networking
             return msg;
         }
 
-        internal static void Deliver(Dictionary<short, NetworkMessageDelegate> handlers, short msgType, NetworkConnection conn, MessageBase msg)
+        internal static void Deliver(Dictionary<short, NetworkMessageDelegate> handlers, short msgType, MessageBase msg)
         {
             NetworkWriter writer = new NetworkWriter();
             msg.Serialize(writer);
             if (handlers.TryGetValue(msgType, out NetworkMessageDelegate handler))
-                handler(new NetworkMessage { msgType = msgType, conn = conn, reader = new NetworkReader(writer.ToArray()) });
+                handler(new NetworkMessage { reader = new NetworkReader(writer.ToArray()) });
         }
     }
 
@@ -81,7 +79,7 @@ namespace UnityEngine.Networking
         public static void SendToAll(short msgType, MessageBase msg)
         {
             foreach (NetworkConnection c in connections.ToArray())
-                NetworkMessage.Deliver(c.client.handlers, msgType, c, msg);
+                NetworkMessage.Deliver(c.client.handlers, msgType, msg);
         }
     }
 
@@ -102,8 +100,7 @@ namespace UnityEngine.Networking
 
         public void Send(short msgType, MessageBase msg)
         {
-            if (NetworkServer.active && NetworkServer.connections.Contains(connection))
-                NetworkMessage.Deliver(NetworkServer.handlers, msgType, connection, msg);
+            if (NetworkServer.active) NetworkMessage.Deliver(NetworkServer.handlers, msgType, msg);
         }
     }
 
