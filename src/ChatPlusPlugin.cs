@@ -92,8 +92,8 @@ namespace ChatPlus
 
             // These four arrays are parallel: entry i of each describes the same hook, so they
             // must keep the same length and order.
-            string[] probeName = { "QuickChat", "ChatLines", "Death", "Finish", "PlusButton", "SelfJoin" };
-            Type[] probeType = {
+            string[] hookName = { "QuickChat", "ChatLines", "Death", "Finish", "PlusButton", "SelfJoin" };
+            Type[] patchType = {
                 typeof(Patch_SetEmoteContext),
                 typeof(Patch_DisplayNewMessage),
                 typeof(Patch_SetupDeath),
@@ -121,12 +121,12 @@ namespace ChatPlus
             int ok = 0;
             List<string> failed = new List<string>();
             // One hook failing does not stop the rest; each is patched and checked on its own.
-            for (int i = 0; i < probeType.Length; i++)
+            for (int i = 0; i < patchType.Length; i++)
             {
                 bool attached = false;
                 try
                 {
-                    harmony.CreateClassProcessor(probeType[i]).Patch();
+                    harmony.CreateClassProcessor(patchType[i]).Patch();
 
                     // Patch() can log a failure itself and not
                     // throw, so check that the method really
@@ -135,7 +135,7 @@ namespace ChatPlus
                         AccessTools.Method(gameType[i], gameMethod[i]);
                     if (target == null)
                     {
-                        Log.LogError("Chat+ hook " + probeName[i] + ": game method " +
+                        Log.LogError("Chat+ hook " + hookName[i] + ": game method " +
                                      gameType[i].Name + "." + gameMethod[i] + " was not found");
                     }
                     else
@@ -148,23 +148,23 @@ namespace ChatPlus
                             info.Postfixes.Any(x => x.owner == PluginGuid));
                         if (!attached)
                         {
-                            Log.LogError("Chat+ hook " + probeName[i] + ": patch did not attach to " +
+                            Log.LogError("Chat+ hook " + hookName[i] + ": patch did not attach to " +
                                          gameType[i].Name + "." + gameMethod[i]);
                         }
                     }
                 }
                 catch (Exception e)
                 {
-                    Log.LogError("Chat+ hook " + probeName[i] + " failed: " + e);
+                    Log.LogError("Chat+ hook " + hookName[i] + " failed: " + e);
                 }
-                if (attached) { ok++; Log.LogInfo("Chat+ hook OK: " + probeName[i]); }
-                else failed.Add(probeName[i]);
+                if (attached) { ok++; Log.LogInfo("Chat+ hook OK: " + hookName[i]); }
+                else failed.Add(hookName[i]);
             }
             // With six hooks and one failing, the status reads "5/6 hooks OK, FAILED: Death".
             HooksAllOk = failed.Count == 0;
             HookStatus = HooksAllOk
-                ? "all " + probeType.Length + " hooks OK"
-                : (ok + "/" + probeType.Length + " hooks OK, FAILED: " + string.Join(", ", failed.ToArray()));
+                ? "all " + patchType.Length + " hooks OK"
+                : (ok + "/" + patchType.Length + " hooks OK, FAILED: " + string.Join(", ", failed.ToArray()));
             Log.LogInfo("Chat+ status: " + HookStatus);
         }
 
