@@ -138,30 +138,30 @@ namespace ChatPlus
             int font = GameSettings.GetInstance().ChatMessageFontSize;
             // Button side is 1.6 times the font size, with a minimum of 14; for example, font 12
             // gives 19.
-            int button = Mathf.Max(14, Mathf.RoundToInt(font * 1.6f));
+            int buttonSize = Mathf.Max(14, Mathf.RoundToInt(font * 1.6f));
             int layer = unit.gameObject.layer;
 
-            GameObject header = NewUI("ChatPlusButton", unit.transform, layer,
+            GameObject button = NewUI("ChatPlusButton", unit.transform, layer,
                 typeof(Image), typeof(LayoutElement), typeof(CanvasGroup));
-            Image glyph = header.GetComponent<Image>();
-            glyph.color = PlusNormal;
+            Image buttonImage = button.GetComponent<Image>();
+            buttonImage.color = PlusNormal;
 
-            LayoutElement headerLe = header.GetComponent<LayoutElement>();
-            headerLe.minWidth = button;
-            headerLe.preferredWidth = button;
-            headerLe.minHeight = button;
-            headerLe.preferredHeight = button;
-            headerLe.flexibleWidth = 0f;
+            LayoutElement buttonLe = button.GetComponent<LayoutElement>();
+            buttonLe.minWidth = buttonSize;
+            buttonLe.preferredWidth = buttonSize;
+            buttonLe.minHeight = buttonSize;
+            buttonLe.preferredHeight = buttonSize;
+            buttonLe.flexibleWidth = 0f;
 
-            RectTransform headerRt = header.GetComponent<RectTransform>();
-            headerRt.sizeDelta = new Vector2(button, button);
+            RectTransform buttonRt = button.GetComponent<RectTransform>();
+            buttonRt.sizeDelta = new Vector2(buttonSize, buttonSize);
 
-            CanvasGroup group = header.GetComponent<CanvasGroup>();
+            CanvasGroup group = button.GetComponent<CanvasGroup>();
             // Starts with the right visibility; Tick updates alpha every frame after that.
             // CanvasGroup alpha hides the button without changing layout.
             group.alpha = PlusVisible(ChatIsOpen()) ? 1f : 0f;
 
-            GameObject plus = NewUI("Plus", header.transform, layer, typeof(Text));
+            GameObject plus = NewUI("Plus", button.transform, layer, typeof(Text));
             RectTransform plusRt = plus.GetComponent<RectTransform>();
             plusRt.anchorMin = Vector2.zero;
             plusRt.anchorMax = Vector2.one;
@@ -179,10 +179,10 @@ namespace ChatPlus
             plusText.verticalOverflow = VerticalWrapMode.Overflow;
 
             // Put last so the button sits after the message text in the unit's layout.
-            header.transform.SetAsLastSibling();
+            button.transform.SetAsLastSibling();
 
-            cpu.Plus = headerRt;
-            cpu.PlusImage = glyph;
+            cpu.Plus = buttonRt;
+            cpu.PlusImage = buttonImage;
             cpu.PlusGroup = group;
             Live.Add(cpu);
         }
@@ -275,22 +275,22 @@ namespace ChatPlus
             // Puts the picker's top-left on the button's bottom-left corner (corner 0).
             pickerRect.position = corners[0];
 
-            Vector3[] pc = new Vector3[4];
-            Vector3[] rc = new Vector3[4];
-            pickerRect.GetWorldCorners(pc);
-            ((RectTransform)canvas.transform).GetWorldCorners(rc);
+            Vector3[] pickerCorners = new Vector3[4];
+            Vector3[] canvasCorners = new Vector3[4];
+            pickerRect.GetWorldCorners(pickerCorners);
+            ((RectTransform)canvas.transform).GetWorldCorners(canvasCorners);
 
             // Pushes the picker back inside the canvas. Left and bottom checks run last, so they
             // win when the picker is bigger than the canvas.
             Vector3 shift = Vector3.zero;
-            if (pc[2].x > rc[2].x)
-                shift.x = rc[2].x - pc[2].x;
-            if (pc[0].x < rc[0].x)
-                shift.x = rc[0].x - pc[0].x;
-            if (pc[0].y < rc[0].y)
-                shift.y = rc[0].y - pc[0].y;
-            if (pc[1].y > rc[1].y)
-                shift.y = rc[1].y - pc[1].y;
+            if (pickerCorners[2].x > canvasCorners[2].x)
+                shift.x = canvasCorners[2].x - pickerCorners[2].x;
+            if (pickerCorners[0].x < canvasCorners[0].x)
+                shift.x = canvasCorners[0].x - pickerCorners[0].x;
+            if (pickerCorners[0].y < canvasCorners[0].y)
+                shift.y = canvasCorners[0].y - pickerCorners[0].y;
+            if (pickerCorners[1].y > canvasCorners[1].y)
+                shift.y = canvasCorners[1].y - pickerCorners[1].y;
             pickerRect.position += shift;
 
             ApplyHover();
@@ -623,9 +623,9 @@ namespace ChatPlus
             group.childForceExpandWidth = false;
             group.childForceExpandHeight = false;
 
-            ContentSizeFitter pill = row.GetComponent<ContentSizeFitter>();
-            pill.horizontalFit = ContentSizeFitter.FitMode.PreferredSize;
-            pill.verticalFit = ContentSizeFitter.FitMode.PreferredSize;
+            ContentSizeFitter fitter = row.GetComponent<ContentSizeFitter>();
+            fitter.horizontalFit = ContentSizeFitter.FitMode.PreferredSize;
+            fitter.verticalFit = ContentSizeFitter.FitMode.PreferredSize;
 
             GameObject face = NewUI("Face", row.transform, layer, typeof(Image), typeof(LayoutElement));
             Image img = face.GetComponent<Image>();
