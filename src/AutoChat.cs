@@ -136,14 +136,12 @@ namespace ChatPlus
                 if (!InTreehouse()) { ChatPlusPlugin.Log.LogInfo("Chat+: join/leave seen but not in the treehouse, ignoring"); return; }
             }
 
-            if (ChatPlusPlugin.AutoHello.Value &&
-                d.Message == ScriptLocalization.Network.SomeoneJoined_lobby)
+            if (ChatPlusPlugin.AutoHello.Value && joined)
             {
                 ChatPlusPlugin.Log.LogInfo("Chat+: someone joined, saying hello");
                 Say(EmoteMeanings.Hello, 0.5f, true, d.NetworkNumber);
             }
-            else if (ChatPlusPlugin.AutoGoodbye.Value &&
-                     d.Message == ScriptLocalization.Network.Someone_left_lobby)
+            else if (ChatPlusPlugin.AutoGoodbye.Value && left)
             {
                 ChatPlusPlugin.Log.LogInfo("Chat+: someone left, saying goodbye");
                 Say(EmoteMeanings.Goodbye, 0.5f, true, d.NetworkNumber);
