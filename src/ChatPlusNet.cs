@@ -13,7 +13,7 @@ namespace ChatPlus
         public int ReactorNumber;
 
         public int TargetSpeaker;     // network number that sent the message
-        public int Occurrence;        // 0 for the first copy of that message, 1 for a second etc.
+        public int Occurrence;        // 0 for the newest copy of that message, 1 for the one before etc.
         public int EmojiIndex;
         public string TargetKey;
 

@@ -280,7 +280,7 @@ namespace ChatPlus
             pickerRect.GetWorldCorners(pickerCorners);
             ((RectTransform)canvas.transform).GetWorldCorners(canvasCorners);
 
-            // Pushes the picker back inside the canvas. Left and bottom checks run last, so they
+            // Pushes the picker back inside the canvas. Left and top checks run last, so they
             // win when the picker is bigger than the canvas.
             Vector3 shift = Vector3.zero;
             if (pickerCorners[2].x > canvasCorners[2].x)
